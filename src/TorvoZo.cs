@@ -38,6 +38,8 @@ namespace TorvoZo
             TinScrap.Register();
             SilverScrap.Register();
             FlametalScrap.Register();
+            BuildCosts.Register();
+            ForgeBronze.Register();
 
             _harmony = new Harmony(PluginGuid);
             _harmony.PatchAll();

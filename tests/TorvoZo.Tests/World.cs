@@ -1,0 +1,76 @@
+using System.Linq;
+using TMPro;
+using TorvoZo;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TorvoZo.Tests;
+
+// The game as the example starts it, once for all tests; each test places its own station.
+public static class World
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Start() => Host.Start();
+
+    public static Player Player => Player.m_localPlayer;
+    public static InventoryGui Gui => InventoryGui.instance;
+    public static Inventory Bag => Player.GetInventory();
+    public static string Message => MessageHud.instance.m_lastMessage;
+
+    internal static Station Place(string prefab, float x = 1.5f)
+    {
+        Gui.CloseContainer();
+        foreach (ItemDrop.ItemData i in Bag.GetAllItems().ToArray()) Bag.RemoveItem(i);
+        Player.transform.position = Vector3.zero;
+        return new Station(Host.Place(prefab, new Vector3(x, 0f, 0f)));
+    }
+
+    public static void Give(string item, int amount) => Host.Give(item, amount);
+    public static ItemDrop.ItemData Held(string item) => Bag.GetAllItems().First(i => StationContainer.ItemName(i) == item);
+    public static void Run(float seconds, float dt = 0.1f) => Engine.Run(seconds, dt);
+    public static Transform Overlay => Gui.ContainerGrid.m_gridRoot.Find("EP_StationRows");
+    public static string Status => Overlay?.Find("EP_Status")?.GetComponent<TextMeshProUGUI>().text;
+    public static Button Power => Host.PowerButton();
+}
+
+internal class Station
+{
+    public readonly GameObject Go;
+    public readonly StationContainer Sc;
+    public readonly Smelter Smelter;
+    public readonly Inventory Box;
+
+    public Station(GameObject go)
+    {
+        Go = go;
+        Sc = go.GetComponent<StationContainer>();
+        Smelter = go.GetComponent<Smelter>();
+        Box = go.GetComponent<Container>()?.GetInventory();
+    }
+
+    public void Open(Switch sw = null)
+    {
+        (sw ?? Smelter.m_emptyOreSwitch).Interact(World.Player, false, false);
+        Engine.Run(0.2f);
+    }
+
+    // Opens the box, fills it with Place Stacks and lights it.
+    public void Load(params (string Item, int Amount)[] items)
+    {
+        Open();
+        foreach (var (item, amount) in items) World.Give(item, amount);
+        World.Gui.m_stackAllButton.Click();
+    }
+
+    public void Light()
+    {
+        Engine.Run(0.2f);
+        World.Power.Click();
+    }
+
+    public int Count(string item, int row = -1) =>
+        Box.GetAllItems().Where(i => StationContainer.ItemName(i) == item && (row < 0 || i.m_gridPos.y == row)).Sum(i => i.m_stack);
+}
