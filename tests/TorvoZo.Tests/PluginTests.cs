@@ -13,7 +13,7 @@ public class PluginTests
     [Fact]
     public void PluginLoadsPatchesAndWritesItsConfig()
     {
-        Assert.NotNull(World.Player);
+        Assert.NotNull(World.Me);
         Assert.IsType<Plugin>(Chainloader.PluginInfos[Plugin.PluginGuid].Instance);
         Assert.Contains(Plugin.PluginGuid, Harmony.GetPatchInfo(AccessTools.Method(typeof(Smelter), "UpdateSmelter")).Owners);
         string cfg = System.IO.File.ReadAllText(System.IO.Path.Combine(Paths.ConfigPath, Plugin.PluginGuid + ".cfg"));

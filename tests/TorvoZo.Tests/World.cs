@@ -15,16 +15,16 @@ public static class World
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Start() => Host.Start();
 
-    public static Player Player => Player.m_localPlayer;
+    public static Player Me => Player.m_localPlayer;
     public static InventoryGui Gui => InventoryGui.instance;
-    public static Inventory Bag => Player.GetInventory();
+    public static Inventory Bag => Me.GetInventory();
     public static string Message => MessageHud.instance.m_lastMessage;
 
     internal static Station Place(string prefab, float x = 1.5f)
     {
         Gui.CloseContainer();
         foreach (ItemDrop.ItemData i in Bag.GetAllItems().ToArray()) Bag.RemoveItem(i);
-        Player.transform.position = Vector3.zero;
+        Me.transform.position = Vector3.zero;
         return new Station(Host.Place(prefab, new Vector3(x, 0f, 0f)));
     }
 
@@ -51,9 +51,12 @@ internal class Station
         Box = go.GetComponent<Container>()?.GetInventory();
     }
 
+    // Closes the window first, as the player does before using another switch a moment later.
     public void Open(Switch sw = null)
     {
-        (sw ?? Smelter.m_emptyOreSwitch).Interact(World.Player, false, false);
+        World.Gui.CloseContainer();
+        Engine.Run(1.1f);
+        (sw ?? Smelter.m_emptyOreSwitch).Interact(World.Me, false, false);
         Engine.Run(0.2f);
     }
 
@@ -70,6 +73,17 @@ internal class Station
         Engine.Run(0.2f);
         World.Power.Click();
     }
+
+    public ZDO Zdo => Go.GetComponent<ZNetView>().GetZDO();
+
+    // Lets a drag land on a cell of this box, as the window's grid does.
+    public bool DropOn(Inventory from, ItemDrop.ItemData item, int amount, int x, int y)
+    {
+        World.Gui.ContainerGrid.UpdateInventory(Box);
+        return World.Gui.ContainerGrid.DropItem(from, item, amount, new Vector2i(x, y));
+    }
+
+    public ItemDrop.ItemData At(int x, int y) => Box.GetItemAt(x, y);
 
     public int Count(string item, int row = -1) =>
         Box.GetAllItems().Where(i => StationContainer.ItemName(i) == item && (row < 0 || i.m_gridPos.y == row)).Sum(i => i.m_stack);
