@@ -8,14 +8,6 @@ namespace TorvoZo.Tests;
 
 public class StationTests
 {
-    private static void WithConfig<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value, System.Action body)
-    {
-        T old = entry.Value;
-        entry.Value = value;
-        try { body(); }
-        finally { entry.Value = old; }
-    }
-
     [Fact]
     public void ZNetSceneAwakeGivesEachStationABox()
     {

@@ -31,6 +31,25 @@ public static class World
     public static void Give(string item, int amount) => Host.Give(item, amount);
     public static ItemDrop.ItemData Held(string item) => Bag.GetAllItems().First(i => StationContainer.ItemName(i) == item);
     public static void Run(float seconds, float dt = 0.1f) => Engine.Run(seconds, dt);
+
+    public static void WithConfig<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value, System.Action body)
+    {
+        T old = entry.Value;
+        entry.Value = value;
+        try { body(); }
+        finally { entry.Value = old; }
+    }
+
+    // Runs frames until the condition holds, at most the given time.
+    public static void RunUntil(System.Func<bool> done, float seconds)
+    {
+        for (float t = 0f; t < seconds && !done(); t += 0.1f) Engine.Frame(0.1f);
+        Assert.True(done());
+    }
+
+    // The newest live instance of a prefab.
+    public static T Newest<T>(string prefab) where T : Component =>
+        Object.FindObjectsOfType<T>().LastOrDefault(c => c.name == prefab + "(Clone)");
     public static Transform Overlay => Gui.ContainerGrid.m_gridRoot.Find("EP_StationRows");
     public static string Status => Overlay?.Find("EP_Status")?.GetComponent<TextMeshProUGUI>().text;
     public static Button Power => Host.PowerButton();
@@ -61,11 +80,21 @@ internal class Station
     }
 
     // Opens the box, fills it with Place Stacks and lights it.
-    public void Load(params (string Item, int Amount)[] items)
+    public void Load(params (string Item, int Amount)[] items) => Load(null, items);
+
+    public void Load(Switch sw, params (string Item, int Amount)[] items)
     {
-        Open();
+        Open(sw);
         foreach (var (item, amount) in items) World.Give(item, amount);
         World.Gui.m_stackAllButton.Click();
+    }
+
+    // The refinery is filled through its two spots and lit from its main view.
+    public void LoadRefinery(int tissue, int sap)
+    {
+        Load(Smelter.m_addOreSwitch, ("Softtissue", tissue));
+        Load(Smelter.m_addWoodSwitch, ("Sap", sap));
+        Open(Smelter.m_emptyOreSwitch);
     }
 
     public void Light()
