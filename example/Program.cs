@@ -83,9 +83,12 @@ public static class Program
         Host.PowerButton().Click();
         Engine.Run(5f);
         Light light = smelter.m_enabledObject.GetComponentInChildren<Light>();
-        Image heat = gui.ContainerGrid.m_gridRoot.Find("EP_StationRows").Find("EP_Heat").GetComponent<Image>();
+        Transform overlay = gui.ContainerGrid.m_gridRoot.Find("EP_StationRows");
+        Image heat = overlay.Find("EP_Heat").GetComponent<Image>();
+        Console.WriteLine("Overlay: " + string.Join(", ", overlay.Cast<Transform>().GroupBy(t => t.name).Select(g => g.Key + " x" + g.Count())));
         Console.WriteLine($"After Light: button {Label()}, Take All usable {gui.m_takeAllButton.interactable}, fire on {smelter.m_enabledObject.activeSelf}, " +
-            $"light {light.intensity:F2}, heat plane {heat.color}");
+            $"light {light.intensity:F2}, heat plane {heat.color}, flames {smelter.m_enabledObject.GetComponentInChildren<ParticleSystem>().emission.rateOverTimeMultiplier:F1}/s, " +
+            $"crackle volume {smelter.m_enabledObject.GetComponentInChildren<AudioSource>().volume:F2}");
         Engine.Run(150f);
         Console.WriteLine("After 155 s: box: " + Host.Contents(box));
         player.GetInventory().MoveItemToThis(box, box.GetAllItems()[0]);

@@ -56,7 +56,6 @@ namespace UnityEngine
         }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = Instantiate(original, null, false);
@@ -214,7 +213,6 @@ namespace UnityEngine
         internal bool m_activeSelf = true;
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -291,7 +289,6 @@ namespace UnityEngine
 
         public void Invoke(string methodName, float time) => _invokes.Add((methodName, Time.time + time, -1f));
         public void InvokeRepeating(string methodName, float time, float repeatRate) => _invokes.Add((methodName, Time.time + time, repeatRate));
-        public void CancelInvoke() => _invokes.Clear();
 
         // Each due invoke runs once a frame, called by name so that patches on it run.
         internal void RunInvokes()
@@ -319,7 +316,6 @@ namespace UnityEngine
         internal List<Transform> Children => m_children;
         public Transform parent { get => m_parent; set => SetParent(value); }
         public int childCount => m_children.Count;
-        public Transform GetChild(int i) => m_children[i];
         public Vector3 position
         {
             get => m_parent != null ? m_parent.position + localPosition : localPosition;
@@ -437,7 +433,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f);
         public static Color Lerp(Color x, Color y, float t)
         {
             t = Mathf.Clamp01(t);
@@ -522,7 +517,6 @@ namespace UnityEngine
             _pixels = new Color[width * height];
         }
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -549,7 +543,6 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public float intensity = 1f;
-        public Color color = Color.white;
     }
 
     public class Renderer : Component
@@ -719,7 +712,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> _listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (UnityAction a in _listeners.ToArray()) a(); }
     }
 }

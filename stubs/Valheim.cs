@@ -178,11 +178,9 @@ public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private readonly int m_width, m_height;
-    public readonly string m_name;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
@@ -484,7 +482,6 @@ public class Switch : MonoBehaviour
     public TooltipCallback m_onHover;
 
     public bool Interact(Humanoid character, bool hold, bool alt) => !hold && m_onUse != null && m_onUse(this, character, null);
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
     public string GetHoverText() => m_onHover != null ? m_onHover() : "";
 }
 
