@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
@@ -548,7 +547,6 @@ public class Smelter : MonoBehaviour
     private void UpdateSmoke() => m_blockedSmoke = m_smokeSpawner != null && m_smokeSpawner.IsBlocked();
     private bool CanProcess() => (!m_requiresRoof || m_haveRoof) && !m_blockedSmoke;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsActive()
     {
         ZDO zdo = m_nview.GetZDO();
