@@ -40,6 +40,7 @@ namespace UnityEngine
                 foreach (Transform child in go.transform.Children.ToArray()) DestroyImmediate(child.gameObject);
                 foreach (Component c in go.Components.ToArray()) c.Kill();
                 go.transform.SetParent(null);
+                go.transform.Kill();
                 go.Kill();
             }
             else if (o is Component c && !(o is Transform)) { c.gameObject.Components.Remove(c); c.Kill(); }
