@@ -35,7 +35,7 @@ public class PluginTests
     }
 
     [Fact]
-    public void StationBuildCostIsMultipliedOnce()
+    public void StationBuildCostIsMultiplied()
     {
         Piece.Requirement[] cost = ZNetScene.instance.GetPrefab("smelter").GetComponent<Piece>().m_resources;
         Assert.Equal(new[] { 150, 15 }, cost.Select(r => r.m_amount));
