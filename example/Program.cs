@@ -51,6 +51,9 @@ public static class Host
     public static string Contents(Inventory inv) =>
         string.Join(", ", inv.GetAllItems().Select(i => $"{Localization.instance.Localize(i.m_shared.m_name)} x{i.m_stack} @({i.m_gridPos.x},{i.m_gridPos.y})"));
 
+    public static string Status() =>
+        InventoryGui.instance.ContainerGrid.m_gridRoot.Find("EP_StationRows")?.Find("EP_Status")?.GetComponent<TextMeshProUGUI>().text;
+
     public static Button PowerButton() =>
         InventoryGui.instance.m_takeAllButton.transform.parent.Find("EP_PowerButton")?.GetComponent<Button>();
 }
@@ -72,13 +75,13 @@ public static class Program
         Console.WriteLine("Hover: " + smelter.m_addOreSwitch.GetHoverText().Replace("\n", " | "));
         smelter.m_addOreSwitch.Interact(player, false, false);
         Engine.Run(0.2f);
-        Console.WriteLine("Window: " + gui.m_containerName.text + ", status \"" + Status() + "\", button " + Label());
+        Console.WriteLine("Window: " + gui.m_containerName.text + ", status \"" + Host.Status() + "\", button " + Label());
 
         gui.m_stackAllButton.Click();
         Engine.Frame(0.1f);
         Inventory box = placed[0].GetComponent<Container>().GetInventory();
         Console.WriteLine("Place Stacks: \"" + MessageHud.instance.m_lastMessage + "\"; box: " + Host.Contents(box));
-        Console.WriteLine("Status \"" + Status() + "\", button " + Label());
+        Console.WriteLine("Status \"" + Host.Status() + "\", button " + Label());
 
         Host.PowerButton().Click();
         Engine.Run(5f);
@@ -99,9 +102,6 @@ public static class Program
         Console.WriteLine($"Cooled: light {light.intensity:F2}, heat plane {heat.color}");
         Console.WriteLine("Take All: box: [" + Host.Contents(box) + "]; player: " + Host.Contents(player.GetInventory()));
     }
-
-    private static string Status() =>
-        InventoryGui.instance.ContainerGrid.m_gridRoot.Find("EP_StationRows")?.Find("EP_Status")?.GetComponent<TextMeshProUGUI>().text;
 
     private static string Label() => Host.PowerButton()?.GetComponentInChildren<TMP_Text>().text;
 }

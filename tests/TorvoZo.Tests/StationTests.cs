@@ -283,9 +283,7 @@ public class StationTests
         s.Load(("CopperOre", 3), ("Coal", 10));
         s.Light();
         Run(2f);
-        var grid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>();
-        grid.m_gridRoot = (RectTransform)new GameObject("Root", typeof(RectTransform)).transform;
-        grid.UpdateInventory(Bag);
+        InventoryGrid grid = PlayerGrid();
         Bag.MoveAll(s.Box);
         Assert.Equal("Too hot to touch", Message);
         MessageHud.instance.m_lastMessage = "";
@@ -324,9 +322,7 @@ public class StationTests
         Assert.True(s.DropOn(Bag, Held("CopperOre"), 10, 0, 0));          // partial drag merges
         Assert.Equal(15, s.At(0, 0).m_stack);
         Give("Wood", 1);
-        var grid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>();
-        grid.m_gridRoot = (RectTransform)new GameObject("Root", typeof(RectTransform)).transform;
-        grid.UpdateInventory(Bag);
+        InventoryGrid grid = PlayerGrid();
         ItemDrop.ItemData wood = Held("Wood");
         Assert.False(grid.DropItem(s.Box, s.At(0, 0), 15, wood.m_gridPos));  // whole stack off the box onto wood
         Assert.Equal(15, s.At(0, 0).m_stack);

@@ -1,5 +1,4 @@
 using System.Linq;
-using TMPro;
 using TorvoZo;
 using UnityEngine;
 using UnityEngine.UI;
@@ -51,7 +50,16 @@ public static class World
     public static T Newest<T>(string prefab) where T : Component =>
         Object.FindObjectsOfType<T>().LastOrDefault(c => c.name == prefab + "(Clone)");
     public static Transform Overlay => Gui.ContainerGrid.m_gridRoot.Find("EP_StationRows");
-    public static string Status => Overlay?.Find("EP_Status")?.GetComponent<TextMeshProUGUI>().text;
+    public static string Status => Host.Status();
+
+    // The player's side of the inventory window, where drags out of a box land.
+    public static InventoryGrid PlayerGrid()
+    {
+        var grid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>();
+        grid.m_gridRoot = (RectTransform)new GameObject("Root", typeof(RectTransform)).transform;
+        grid.UpdateInventory(Bag);
+        return grid;
+    }
     public static Button Power => Host.PowerButton();
 }
 
