@@ -414,6 +414,16 @@ namespace TorvoZo
             {
                 Registry.Remove(_registered);
             }
+            // The fire's renderers were given their own material copies; they go with the station.
+            foreach (GlowRef g in _glowMeshes)
+            {
+                foreach (Material m in g.Mats) if (m != null) Destroy(m);
+            }
+            foreach (PartRef pr in _parts)
+            {
+                if (pr.Mats == null) continue;
+                foreach (Material m in pr.Mats) if (m != null) Destroy(m);
+            }
         }
 
         private string PrefabName()
