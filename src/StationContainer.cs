@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BepInEx.Logging;
 using HarmonyLib;
 using System.Runtime.CompilerServices;
 using UnityEngine;

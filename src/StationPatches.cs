@@ -1,13 +1,6 @@
 using System;
-using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Configs;
 using System.Collections.Generic;
-using System.IO;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace TorvoZo;

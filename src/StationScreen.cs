@@ -1,14 +1,5 @@
 using HarmonyLib;
-using System.Collections.Concurrent;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using UnityEngine.EventSystems;
-using UnityEngine.Rendering;
-using Jotunn.Managers;
-using Jotunn.Configs;
-using Jotunn.Utils;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace TorvoZo;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
-using Jotunn.Managers;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -2,12 +2,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
 using Jotunn.Utils;
-using System.Linq;
 using UnityEngine;
 
 namespace TorvoZo

@@ -56,11 +56,6 @@ namespace Jotunn.Utils
     }
 }
 
-namespace Jotunn.Extensions
-{
-    public static class GameObjectExtension { }
-}
-
 namespace Jotunn.Configs
 {
     public static class Smelters

@@ -717,16 +717,6 @@ namespace UnityEngine.Events
     }
 }
 
-namespace UnityEngine.EventSystems
-{
-    public class EventSystem : MonoBehaviour { }
-}
-
-namespace UnityEngine.Rendering
-{
-    public enum ShadowCastingMode { Off, On }
-}
-
 namespace UnityEngine.UI
 {
     public class Graphic : MonoBehaviour
