@@ -962,7 +962,7 @@ namespace TorvoZo
             {
                 t.SetValue(loopLevel * StationConfig.RefineryLoopVolume.Value);
             }
-            foreach (UnityEngine.AudioSource src in _loopSources)
+            foreach (AudioSource src in _loopSources)
             {
                 if (src == null) continue;
                 float vol = loopLevel * StationConfig.RefineryLoopVolume.Value;
@@ -1008,7 +1008,7 @@ namespace TorvoZo
                 }
             }
 
-            foreach (UnityEngine.AudioSource src in _fireSources)
+            foreach (AudioSource src in _fireSources)
             {
                 if (src == null) continue;
                 if (_flamesShown > 0.05f && fire.activeInHierarchy && src.enabled && src.loop && !src.isPlaying)
@@ -1034,8 +1034,8 @@ namespace TorvoZo
         // game's own flicker keeps running on top of our scale.
         private bool _fireInit;
         private readonly List<LightRef> _lights = new List<LightRef>();
-        private readonly List<UnityEngine.AudioSource> _fireSources = new List<UnityEngine.AudioSource>();
-        private readonly Dictionary<UnityEngine.AudioSource, float> _fireBase = new Dictionary<UnityEngine.AudioSource, float>();
+        private readonly List<AudioSource> _fireSources = new List<AudioSource>();
+        private readonly Dictionary<AudioSource, float> _fireBase = new Dictionary<AudioSource, float>();
         private class LightRef { public Light L; public Traverse Base; public float Orig; public bool Flicker; }
         private readonly List<PartRef> _parts = new List<PartRef>();
         private float _glowShown = -1f;
@@ -1063,9 +1063,9 @@ namespace TorvoZo
         private class GlowRef { public Renderer R; public Material[] Mats; public string[] Props; public List<Color[]> Orig = new List<Color[]>(); }
         private static readonly string[] ColorProps = new string[] { "_TintColor", "_EmissionColor" };
         private float _lightFailUntil = -1f;
-        private readonly List<UnityEngine.AudioSource> _loopSources = new List<UnityEngine.AudioSource>();
-        private readonly List<HarmonyLib.Traverse> _loopSounds = new List<HarmonyLib.Traverse>();
-        private readonly List<HarmonyLib.Traverse> _fireSounds = new List<HarmonyLib.Traverse>();
+        private readonly List<AudioSource> _loopSources = new List<AudioSource>();
+        private readonly List<Traverse> _loopSounds = new List<Traverse>();
+        private readonly List<Traverse> _fireSounds = new List<Traverse>();
         private float _spin = -1f;
         private readonly Dictionary<Animator, bool[]> _animHas = new Dictionary<Animator, bool[]>();
 
@@ -1087,18 +1087,17 @@ namespace TorvoZo
             bool began = on && !_fireWasOn;
             // Logged only when the state changes, and at most 60 times.
             string key = on.ToString() + "|" + PowerOn.ToString();
-            foreach (UnityEngine.AudioSource src in _fireSources)
+            foreach (AudioSource src in _fireSources)
             {
                 if (src == null) continue;
                 key += "|" + src.spatialBlend.ToString("0.0") + "|" + src.maxDistance.ToString("0") + "|" + src.isPlaying.ToString()
                     + "|" + (src.transform.parent == null ? "root" : src.transform.parent.name);
             }
-            int soundChanges;
-            if (key != _soundKey && (soundChanges = _soundChanges++) < 60)
+            if (key != _soundKey && _soundChanges++ < 60)
             {
                 _soundKey = key;
                 System.Text.StringBuilder tip = new System.Text.StringBuilder("Frost Kiln sound change: object " + (on ? "on" : "off") + ", lit " + PowerOn.ToString() + ", heat " + HeatLevel().ToString("0.00") + ", flames " + _flamesShown.ToString("0.00"));
-                foreach (UnityEngine.AudioSource src in _fireSources)
+                foreach (AudioSource src in _fireSources)
                 {
                     if (src != null)
                     {
@@ -1118,7 +1117,7 @@ namespace TorvoZo
             // Sources that appear when the fire comes alive are registered now, so their
             // volume follows the fire like the others.
             _fireSources.RemoveAll(s => s == null);
-            foreach (UnityEngine.AudioSource a in fire.GetComponentsInChildren<UnityEngine.AudioSource>(true))
+            foreach (AudioSource a in fire.GetComponentsInChildren<AudioSource>(true))
             {
                 if (!_fireSources.Contains(a))
                 {
@@ -1126,20 +1125,19 @@ namespace TorvoZo
                     Plugin.Log.LogInfo("Frost Kiln sound: picked up source " + a.name);
                 }
             }
-            int used;
-            if ((used = _soundLogs++) >= 8)
+            if (_soundLogs++ >= 8)
             {
                 return;
             }
             // Every source under the kiln, plus nearby frost sounds outside it.
             System.Text.StringBuilder txt = new System.Text.StringBuilder("Frost Kiln sound, lit #" + _soundLogs.ToString() + ": ");
-            foreach (UnityEngine.AudioSource a in transform.GetComponentsInChildren<UnityEngine.AudioSource>(true))
+            foreach (AudioSource a in transform.GetComponentsInChildren<AudioSource>(true))
             {
                 txt.Append("[").Append(a.name).Append(" blend ").Append(a.spatialBlend.ToString("0.0"))
                     .Append(" min ").Append(a.minDistance.ToString("0")).Append(" max ").Append(a.maxDistance.ToString("0"))
                     .Append(" vol ").Append(a.volume.ToString("0.00")).Append(" playing ").Append(a.isPlaying).Append("] ");
             }
-            foreach (UnityEngine.AudioSource a in FindObjectsOfType<UnityEngine.AudioSource>())
+            foreach (AudioSource a in FindObjectsOfType<AudioSource>())
             {
                 if (a == null || a.transform.IsChildOf(transform)) continue;
                 string n = a.name + (a.clip != null ? a.clip.name : "");
@@ -1179,7 +1177,7 @@ namespace TorvoZo
                     if (IsRefinery)
                     {
                         _loopSounds.Add(t);
-                        UnityEngine.AudioSource la = sfx.GetComponent<UnityEngine.AudioSource>();
+                        AudioSource la = sfx.GetComponent<AudioSource>();
                         if (la != null)
                         {
                             _loopSources.Add(la);
@@ -1188,7 +1186,7 @@ namespace TorvoZo
                     else
                     {
                         _fireSounds.Add(t);
-                        UnityEngine.AudioSource a = sfx.GetComponent<UnityEngine.AudioSource>();
+                        AudioSource a = sfx.GetComponent<AudioSource>();
                         if (a != null)
                         {
                             _fireSources.Add(a);
@@ -1200,7 +1198,7 @@ namespace TorvoZo
                     }
                     if (IsFrostKiln)
                     {
-                        UnityEngine.AudioSource crackleSrc = sfx.GetComponent<UnityEngine.AudioSource>();
+                        AudioSource crackleSrc = sfx.GetComponent<AudioSource>();
                         if (crackleSrc != null)
                         {
                             Plugin.Log.LogInfo("Frost Kiln loop source before: spatialBlend " +
@@ -1885,13 +1883,13 @@ namespace TorvoZo
                 sfx.m_minVol *= volume;
                 sfx.m_maxVol *= volume;
                 // Mostly non-spatial sounds are made positional, so they fade with distance.
-                UnityEngine.AudioSource au = sfx.GetComponent<UnityEngine.AudioSource>();
+                AudioSource au = sfx.GetComponent<AudioSource>();
                 if (au != null && au.spatialBlend < 0.5f)
                 {
                     au.spatialBlend = 1f;
                     au.minDistance = Mathf.Max(au.minDistance, 3f);
                     au.maxDistance = Mathf.Max(au.maxDistance, 30f);
-                    au.rolloffMode = UnityEngine.AudioRolloffMode.Linear;
+                    au.rolloffMode = AudioRolloffMode.Linear;
                 }
             }
         }

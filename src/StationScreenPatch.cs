@@ -484,7 +484,7 @@ namespace TorvoZo
                     hr.sprite = HeatSprite();
                     hr.type = Image.Type.Sliced;
                     hr.color = HeatCold;
-                    hr.gameObject.AddComponent<UnityEngine.UI.Mask>().showMaskGraphic = true; // cut off at the plane's edges
+                    hr.gameObject.AddComponent<Mask>().showMaskGraphic = true; // cut off at the plane's edges
                     GameObject f2 = new GameObject("EP_Flames2", typeof(RectTransform));
                     RectTransform f2rt = (RectTransform)f2.transform;
                     f2rt.SetParent(hr.rectTransform, false);
