@@ -678,7 +678,7 @@ namespace TorvoZo
             zdo.Set(KeyActive, 0);
             if (running)
             {
-                zdo.Set(KeyHotUntil, ZNet.instance.GetTime().Ticks + (long)(StationConfig.CoolDownSeconds.Value * 10000000f));
+                zdo.Set(KeyHotUntil, ZNet.instance.GetTime().Ticks + (long)(StationConfig.CoolDownSeconds.Value * System.TimeSpan.TicksPerSecond));
             }
         }
 
@@ -1310,7 +1310,7 @@ namespace TorvoZo
             {
                 return 0f;
             }
-            float span = Mathf.Max(1f, StationConfig.CoolDownSeconds.Value) * 10000000f;
+            float span = Mathf.Max(1f, StationConfig.CoolDownSeconds.Value) * System.TimeSpan.TicksPerSecond;
             return Mathf.Clamp01((until - now) / span);
         }
 
@@ -1384,7 +1384,7 @@ namespace TorvoZo
             zdo.Set(KeyActive, didStep ? 1 : 0);
             if (didStep)
             {
-                zdo.Set(KeyHotUntil, now.Ticks + (long)(StationConfig.CoolDownSeconds.Value * 10000000f));
+                zdo.Set(KeyHotUntil, now.Ticks + (long)(StationConfig.CoolDownSeconds.Value * System.TimeSpan.TicksPerSecond));
             }
 
             // The contents changed: save the container.

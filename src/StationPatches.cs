@@ -54,8 +54,8 @@ static class ZNetSceneAwakePatch
         var container = prefab.AddComponent<Container>();
         var smelter = prefab.GetComponent<Smelter>();
         container.m_name = smelter != null && !string.IsNullOrEmpty(smelter.m_name) ? smelter.m_name : "$piece_smelter";
-        container.m_width = 4;
-        container.m_height = 3;
+        container.m_width = StationContainer.Width;
+        container.m_height = StationContainer.Height;
         container.m_bkg = bkg;
         container.m_privacy = Container.PrivacySetting.Public;
         prefab.AddComponent<StationContainer>();

@@ -90,7 +90,7 @@ namespace TorvoZo
 
         private static int ViewRowOf(StationContainer.ViewMode view)
         {
-            return view == StationContainer.ViewMode.Fuel ? 1 : (view == StationContainer.ViewMode.Input ? 0 : -1);
+            return view == StationContainer.ViewMode.Fuel ? StationContainer.RowFuel : (view == StationContainer.ViewMode.Input ? StationContainer.RowInput : -1);
         }
 
         private static void SetTitle(InventoryGui gui, StationContainer station, StationContainer.ViewMode view)
@@ -261,7 +261,7 @@ namespace TorvoZo
             float heatLevel = station != null ? station.HeatLevel() : 0f;
             if (station != null && station.IsRefinery && own != null && own.View == StationContainer.ViewMode.Fuel)
                 // fuel view: flames only while the fuel row holds items
-                heatLevel = station.HasItemsInRow(1) ? 1f : 0f;
+                heatLevel = station.HasItemsInRow(StationContainer.RowFuel) ? 1f : 0f;
 
             foreach (Transform child in overlay)
                 if (child.name == "EP_Heat")
@@ -527,7 +527,7 @@ namespace TorvoZo
             }
 
             // per-row tints and flames
-            for (int visRow = 0; visRow < 3; visRow++)
+            for (int visRow = 0; visRow < StationContainer.Height; visRow++)
             {
                 if (row >= 0 && visRow != row) continue; // single-row view: skip the other rows
                 int dispRow = row >= 0 ? 0 : visRow;
@@ -611,7 +611,7 @@ namespace TorvoZo
                 else if (kind == StationContainer.RowKind.Output) tint = pal.OutTint;
                 else continue;
 
-                for (int col = 0; col < 4; col++)
+                for (int col = 0; col < StationContainer.Width; col++)
                 {
                     InventoryElement el = At(elements, col, dispRow);
                     if (el == null) continue;
@@ -627,7 +627,7 @@ namespace TorvoZo
                 // fuel row flame pictures, not for the refinery or the frost kiln
                 if (kind == StationContainer.RowKind.Fuel && flame != null && !station.IsRefinery && !station.IsFrostKiln)
                 {
-                    for (int col = 0; col < 4; col++)
+                    for (int col = 0; col < StationContainer.Width; col++)
                     {
                         InventoryElement el = At(elements, col, dispRow);
                         if (el == null) continue;
@@ -655,10 +655,10 @@ namespace TorvoZo
                 drt.SetAsLastSibling(); // drawn over the slots
                 own.Dim = dimGo;
 
-                for (int r = 0; r < 3; r++)
+                for (int r = 0; r < StationContainer.Height; r++)
                 {
-                    if (r == 2) continue; // bottom row stays bright
-                    for (int col = 0; col < 4; col++)
+                    if (r == StationContainer.RowOutput) continue; // bottom row stays bright
+                    for (int col = 0; col < StationContainer.Width; col++)
                     {
                         InventoryElement el = At(elements, col, r);
                         if (el == null) continue;

@@ -257,7 +257,7 @@ namespace TorvoZo
         // stack size.
         public static int SlotCap(int row, int itemMaxStack)
         {
-            int configured = row == 0 ? InputSlotMax.Value : row == 1 ? FuelSlotMax.Value : OutputSlotMax.Value;
+            int configured = row == StationContainer.RowInput ? InputSlotMax.Value : row == StationContainer.RowFuel ? FuelSlotMax.Value : OutputSlotMax.Value;
             return configured <= 0 ? itemMaxStack : Mathf.Min(configured, itemMaxStack);
         }
     }
