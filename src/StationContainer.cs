@@ -1096,18 +1096,18 @@ namespace TorvoZo
             if (key != _soundKey && _soundChanges++ < 60)
             {
                 _soundKey = key;
-                System.Text.StringBuilder tip = new System.Text.StringBuilder("Frost Kiln sound change: object " + (on ? "on" : "off") + ", lit " + PowerOn.ToString() + ", heat " + HeatLevel().ToString("0.00") + ", flames " + _flamesShown.ToString("0.00"));
+                System.Text.StringBuilder line = new System.Text.StringBuilder("Frost Kiln sound change: object " + (on ? "on" : "off") + ", lit " + PowerOn.ToString() + ", heat " + HeatLevel().ToString("0.00") + ", flames " + _flamesShown.ToString("0.00"));
                 foreach (AudioSource src in _fireSources)
                 {
                     if (src != null)
                     {
-                        tip.Append(" [").Append(src.name).Append(" blend ").Append(src.spatialBlend.ToString("0.0"))
+                        line.Append(" [").Append(src.name).Append(" blend ").Append(src.spatialBlend.ToString("0.0"))
                             .Append(" max ").Append(src.maxDistance.ToString("0")).Append(" playing ").Append(src.isPlaying)
                             .Append(" vol ").Append(src.volume.ToString("0.00")).Append(" dist ").Append(Vector3.Distance(src.transform.position, transform.position).ToString("0.0"))
                             .Append(" enabled ").Append(src.enabled).Append("]");
                     }
                 }
-                Plugin.Log.LogInfo(tip.ToString());
+                Plugin.Log.LogInfo(line.ToString());
             }
             _fireWasOn = on;
             if (!began)
@@ -1550,20 +1550,20 @@ namespace TorvoZo
                     continue;
                 }
                 string name = ItemName(item);
-                bool coppr = CopperFamily.Contains(name);
-                bool tins = TinFamily.Contains(name);
-                if (!coppr && !tins)
+                bool isCopper = CopperFamily.Contains(name);
+                bool isTin = TinFamily.Contains(name);
+                if (!isCopper && !isTin)
                 {
                     continue;
                 }
                 for (int i = 0; i < item.m_stack; i++)
                 {
-                    if (coppr && copper < 2)
+                    if (isCopper && copper < 2)
                     {
                         units.Add(name);
                         copper++;
                     }
-                    else if (tins && tin < 1)
+                    else if (isTin && tin < 1)
                     {
                         units.Add(name);
                         tin++;

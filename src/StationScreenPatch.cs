@@ -451,7 +451,7 @@ namespace TorvoZo
             Sprite flame = FindFlame();
             bool sapMain = station != null && station.IsRefinery && view == StationContainer.ViewMode.Main;
             bool sapFuel = station != null && station.IsRefinery && view == StationContainer.ViewMode.Fuel;
-            Texture2D sapTex = sapMain ? SmokeTexture() : (sapFuel ? LiquidTexture() : FlameTexture());
+            Texture2D layerTex = sapMain ? SmokeTexture() : (sapFuel ? LiquidTexture() : FlameTexture());
             if (view != StationContainer.ViewMode.Input || (station != null && station.IsRefinery)) // input row never flares or smokes
             {
                 // soft plane behind the slots - flames, fuel warmth and output tint
@@ -493,7 +493,7 @@ namespace TorvoZo
                     f2rt.offsetMin = Vector2.zero;
                     f2rt.offsetMax = Vector2.zero;
                     RawImage f2r = f2.AddComponent<RawImage>();
-                    f2r.texture = sapTex;
+                    f2r.texture = layerTex;
                     f2r.raycastTarget = false;
                     f2r.color = new Color(1.0f, 0.650f, 0.200f, 0f);
 
@@ -505,7 +505,7 @@ namespace TorvoZo
                     f1rt.offsetMin = Vector2.zero;
                     f1rt.offsetMax = Vector2.zero;
                     RawImage f1r = f1.AddComponent<RawImage>();
-                    f1r.texture = sapTex;
+                    f1r.texture = layerTex;
                     f1r.raycastTarget = false;
                     f1r.color = new Color(1.0f, 0.850f, 0.350f, 0f);
 
@@ -517,7 +517,7 @@ namespace TorvoZo
                     f3rt.offsetMin = Vector2.zero;
                     f3rt.offsetMax = Vector2.zero;
                     RawImage f3r = f3.AddComponent<RawImage>();
-                    f3r.texture = sapTex;
+                    f3r.texture = layerTex;
                     f3r.raycastTarget = false;
                     f3r.color = new Color(1.0f, 0.900f, 0.500f, 0f);
 
