@@ -1719,7 +1719,6 @@ namespace TorvoZo
         }
 
         private string CfgHiss
-
         {
             get
             {

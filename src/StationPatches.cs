@@ -18,7 +18,7 @@ internal static class StationPatches
                 new[] { typeof(ItemDrop.ItemData), typeof(int), typeof(int), typeof(int), typeof(bool) }));
 }
 
-// --- Registration: every station containers are built from ---
+// --- Registration: every station prefab gets its container ---
 
 [HarmonyPatch(typeof(ZNetScene), "Awake")]
 static class ZNetSceneAwakePatch
